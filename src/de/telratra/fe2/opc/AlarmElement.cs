@@ -1,0 +1,90 @@
+using de_telratra_fe2_opc;
+using Softing.OPCToolbox;
+using Softing.OPCToolbox.Server;
+using System;
+
+namespace de.telratra.fe2.opc
+{
+    class AlarmElement : DaElement
+    {
+        public AlarmElement()
+        {
+            Name = FEProperty.ALARM.ToString().ToLower();
+            ItemId = Name;
+            AccessRights = EnumAccessRights.READWRITEABLE;
+            Datatype = typeof(int);
+            IoMode = EnumIoMode.POLL;
+            HasChildren = false;
+
+            // item properties
+            DaProperty myAnalogPropertyDescription = new DaProperty();
+            myAnalogPropertyDescription.Id = 101;
+            myAnalogPropertyDescription.Name = "description";
+            myAnalogPropertyDescription.Description = "Send alarm to FE2";
+            myAnalogPropertyDescription.ItemId = myAnalogPropertyDescription.Name;
+            myAnalogPropertyDescription.Datatype = typeof(string);
+            myAnalogPropertyDescription.AccessRights = EnumAccessRights.READABLE;
+
+            // adds the property to the given element
+            AddProperty(myAnalogPropertyDescription);
+
+            // API spec
+            DaProperty myAPISpec = new DaProperty();
+            myAPISpec.Id = 5001;
+            myAPISpec.Name = FEProperty.CMD.ToString();
+            myAPISpec.Description = myAPISpec.Name;
+            myAPISpec.ItemId = myAPISpec.Name;
+            myAPISpec.Datatype = typeof(string);
+            myAPISpec.AccessRights = EnumAccessRights.READWRITEABLE;
+            AddProperty(myAPISpec);
+        }
+
+        public override int ValueChanged(DaRequest request, ValueQT aNewValue)
+        {
+            if (request.PropertyId == 0)
+            {
+                return 0;
+            }
+            return (int)EnumResultCode.E_OPC_NOTFOUND;
+        }
+
+        /// <summary>
+        /// Event handler for user reading an element value
+        /// </summary>
+        /// <param name="val">receives the element value</param>
+        public override void GetElementValue(ref ValueQT val)
+        {
+            val = new ValueQT(5,
+                EnumQuality.GOOD,
+                System.DateTime.Now);
+        }
+        /// <summary>
+        /// Event handler for user reading a property value
+        /// </summary>
+        /// <param name="aRequest">has the client requested data</param>
+        /// <seealso cref="Softing.OPCToolbox.Server.DaRequest"/>
+        public override void GetPropertyValue(DaRequest aRequest)
+        {
+            if (aRequest.PropertyId == 101)
+            {
+                DaProperty myAnalogPropertyDescription = (DaProperty)m_properties[aRequest.PropertyId];
+                aRequest.Value = new ValueQT(myAnalogPropertyDescription.Description,
+                    EnumQuality.GOOD,
+                    System.DateTime.Now);
+                aRequest.Result = EnumResultCode.S_OK;
+            }
+            else if (aRequest.PropertyId == 5001)
+            {
+                DaProperty myAnalogPropertyDatatype = (DaProperty)m_properties[aRequest.PropertyId];
+                aRequest.Value = new ValueQT(5001,
+                    EnumQuality.GOOD,
+                    System.DateTime.Now);
+                aRequest.Result = EnumResultCode.S_OK;
+            }
+            else
+            {
+                aRequest.Result = EnumResultCode.E_OPC_NOTFOUND;
+            }
+        }
+    }
+}
