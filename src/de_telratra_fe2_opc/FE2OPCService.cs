@@ -12,7 +12,7 @@ using DiagnostiX = System.Diagnostics;
 using IOs = System.IO;
 using OPCToolbox = Softing.OPCToolbox;
 using de.telratra.fe2.opc;
-using de.telratra.fe2.opc.AsyncSocket;
+using static de.telratra.fe2.opc.AsyncSocket;
 
 enum ConnectionState
 {
@@ -58,6 +58,7 @@ namespace de_telratra_fe2_opc
 
         public FE2OPCService()
         {
+            InitializeComponent();
             const string defaultServiceName = "FE2 OPC";
 
             if (!DiagnostiX.EventLog.SourceExists(defaultServiceName))

@@ -1,3 +1,4 @@
+using de_telratra_fe2_opc;
 using Softing.OPCToolbox;
 using Softing.OPCToolbox.Server;
 using System.Diagnostics;
