@@ -323,61 +323,8 @@ namespace de.telratra.fe2.opc
             if (request.PropertyId == 0)
             {
                 UnitState newState = (UnitState)Enum.Parse(typeof(UnitState), "" + aNewValue.Data);
-                var oldState = Unit.State;
-                //Prevent from overwrite when NOK
-                if (Unit.State == UnitState.NOK)
-                {
-                    if (newState == UnitState.FEEDBACK_NEGATIVE || newState == UnitState.FEEDBACK_POSITIVE)
-                    {
-                        return 0;
-                    }
-                }
-                else
-                {
-                    Unit.State = newState;
-                }
-                switch (newState)
-                {
-                    case UnitState.NOK:
-                        ArrayList eventsN = new ArrayList();
-                        AeEvent eventN = new AeEvent(
-                            EnumEventType.SIMPLE,
-                            "fe2." + Unit.Code,
-                            OpcServer.CATEGORY_ID_FE2
-                            );
-                        eventN.Severity = 10;
-                        eventN.ActorId = Unit.Name;
-                        // Message body of the event
-                        eventN.Message = "Error in pipeline for unit " + Unit.Name;
-
-
-                        eventsN.Add(eventN);
-
-                        // Fire the events:
-                        Application.Instance.FireEvents(eventsN);
-                        break;
-                    case UnitState.FEEDBACK_NEGATIVE:
-                        if (oldState != UnitState.FEEDBACK_NEGATIVE)
-                        {
-                            ArrayList events = new ArrayList();
-                            AeEvent myEvent = new AeEvent(
-                                EnumEventType.SIMPLE,
-                                "fe2." + Unit.Code,
-                                OpcServer.CATEGORY_ID_FE2
-                                );
-                            myEvent.Severity = 10;
-                            myEvent.ActorId = Unit.Name;
-                            // Message body of the event
-                            myEvent.Message = "Negative feedback for unit " + Unit.Name;
-
-
-                            events.Add(myEvent);
-
-                            // Fire the events:
-                            Application.Instance.FireEvents(events);
-                        }
-                        break;
-                }
+                // the unit's state setter keeps the rules (NOK and feedback are not overwritten) and fires the events
+                Unit.State = newState;
                 return 0;
             }
             return (int)EnumResultCode.E_OPC_NOTFOUND;
