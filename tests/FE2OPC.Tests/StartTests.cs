@@ -67,5 +67,15 @@ namespace FE2OPC.Tests
                 + "  [Units]\n    [4711]\n      [lastalarm]\n      [state]\n[Error]\n[CMD]\n", tree);
             Assert.Equal("state", Opc.Find("fe2.Units.4711.state").Name);
         }
+
+        [Fact]
+        public void DuplicateUnitCodesFailTheBuildOfTheAddressSpace()
+        {
+            var server = Opc.StartWithUnits();
+            OpcServer.units.Add(new de.telratra.fe2.opc.Unit { Name = "Löschzug Nord", Code = "4711" });
+            OpcServer.units.Add(new de.telratra.fe2.opc.Unit { Name = "Löschzug Süd", Code = "4711" });
+
+            Assert.Equal(Softing.OPCToolbox.ResultCode.E_FAIL, server.BuildAddressSpace());
+        }
     }
 }
