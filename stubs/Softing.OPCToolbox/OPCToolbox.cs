@@ -28,7 +28,6 @@ namespace Softing.OPCToolbox
 
     public enum EnumTraceLevel
     {
-        ERR = 0,
         WRN = 1
     }
 
@@ -78,12 +77,6 @@ namespace Softing.OPCToolbox
     {
         public ValueQT(object data, EnumQuality quality, DateTime timeStamp) : base(data)
         {
-            Quality = quality;
-            TimeStamp = timeStamp;
         }
-
-        public EnumQuality Quality { get; private set; }
-
-        public DateTime TimeStamp { get; private set; }
     }
 }
