@@ -95,6 +95,7 @@ namespace de.telratra.fe2.opc
                         _log.Info("Using overriden port: " + port);
                     } else
                     {
+                        port = 11000;
                         _log.Error("Port could not be parsed, falling back to default: " + port);
                     }
                 }
@@ -146,7 +147,17 @@ namespace de.telratra.fe2.opc
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
 
-                int bytesRead = handler.EndReceive(ar);
+                int bytesRead;
+                try
+                {
+                    bytesRead = handler.EndReceive(ar);
+                }
+                catch (SocketException e)
+                {
+                    _log.Error(e, "Socket error: " + e.Message);
+                    handler.Close();
+                    return;
+                }
 
                 if (bytesRead > 0)
                 {
@@ -170,6 +181,10 @@ namespace de.telratra.fe2.opc
                         handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0,
                         new AsyncCallback(ReadCallback), state);
                     }
+                }
+                else
+                {
+                    handler.Close();
                 }
             }
 
@@ -225,9 +240,9 @@ namespace de.telratra.fe2.opc
                 byte[] fullCipher = Convert.FromBase64String(opcEncryptedData.encryptedMessage);
                 byte[] ivStringBytes = Convert.FromBase64String(opcEncryptedData.iv);
 
-                _log.Debug(String.Format("Salt as Bytes: {0}", saltBytes));
-                _log.Debug(String.Format("Payload as Bytes: {0}", fullCipher));
-                _log.Debug(String.Format("IV as Bytes: {0}", ivStringBytes));
+                _log.Debug(String.Format("Salt as Bytes: {0}", BitConverter.ToString(saltBytes)));
+                _log.Debug(String.Format("Payload as Bytes: {0}", BitConverter.ToString(fullCipher)));
+                _log.Debug(String.Format("IV as Bytes: {0}", BitConverter.ToString(ivStringBytes)));
 
                 using (AesCryptoServiceProvider aes = new AesCryptoServiceProvider())
                 {
@@ -279,6 +294,7 @@ namespace de.telratra.fe2.opc
                 catch (Exception e)
                 {
                     Console.WriteLine(e.ToString());
+                    ((Socket)ar.AsyncState).Close();
                 }
             }
         }
