@@ -4,6 +4,7 @@ using NLog.Config;
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using System.Threading;
@@ -74,7 +75,9 @@ namespace de_telratra_fe2_opc
             if (allowSelfSigned != null && allowSelfSigned.ToLower().Equals("true"))
             {
                 LogInfo("Allow self signed certificates!");
-                ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => true;
+                ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) =>
+                    sslPolicyErrors == SslPolicyErrors.None
+                    || sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors && cert.Subject == cert.Issuer;
             }
         }
 
@@ -299,9 +302,14 @@ namespace de_telratra_fe2_opc
                 case ConnectionState.GAE_OFFLINE:
                     LogInfo("FE2 finally online!");
                     _log.Debug($"isStarted flag is: {isStarted.ToString()}");
-                    if (!isStarted)
+                    bool starting;
+                    lock (startupTimer)
                     {
+                        starting = !isStarted;
                         isStarted = true;
+                    }
+                    if (starting)
+                    {
                         _log.Info("Starting OPC and Server Socket");
                         StartOPC();
                         StartServerSocket(eventLog);

@@ -1,8 +1,13 @@
 using de_telratra_fe2_opc;
 using Softing.OPCToolbox.Server;
+using System;
 using System.Configuration.Install;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using Xunit;
 
@@ -23,6 +28,37 @@ namespace FE2OPC.Tests
             Assert.Contains("Not succeeded. Terminating...", logged);
             Assert.DoesNotContain("Handling command line", string.Join("\n", logged));
             Assert.Equal("FE2 OPC", Application.Instance.ServiceName);
+        }
+
+        // two certificates for CN=127.0.0.1: one signed by itself, one by a CA
+        private const string SelfSigned = "MIIBfzCCASWgAwIBAgIUd2ZZ+u6ZL0MIl1VEubQGrQL1eRUwCgYIKoZIzj0EAwIwFDESMBAGA1UEAwwJMTI3LjAuMC4xMCAXDTI2MTIxODE0MjU0NVoYDzIxMjYxMTI0MTQyNTQ1WjAUMRIwEAYDVQQDDAkxMjcuMC4wLjEwWTATBgcqhkjOPQIBBggqhkjOPQMBBwNCAAR8gjli7mvH/kqOEPdvEsKnQ7DBCoLQ+38ZbrczFNcfoGS/hKAw+4PeCghnLlyPelyXW+CpZXbkFpaInW9OW5Ovo1MwUTAdBgNVHQ4EFgQU3VYUzPVqfFRscYkBCLYO6cvjOcswHwYDVR0jBBgwFoAU3VYUzPVqfFRscYkBCLYO6cvjOcswDwYDVR0TAQH/BAUwAwEB/zAKBggqhkjOPQQDAgNIADBFAiALbEZHjq4gFUt1gwTM/swc06Te61SN9zIJRg7mXFO8zAIhALKSawQK+rmm03r0AsRC1CDN9tUtvZA8lkkZRFnWb27Y";
+        private const string SignedByCa = "MIIBIjCByQIUaB7/rddFlw996r/MBN/SNE2GOeswCgYIKoZIzj0EAwIwEjEQMA4GA1UEAwwHVGVzdCBDQTAgFw0yNjEyMTgxNDMwMzhaGA8yMTI2MTEyNDE0MzAzOFowFDESMBAGA1UEAwwJMTI3LjAuMC4xMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEk3R5TAAPV/cGxsRGdzNkJKpWTdaIqmuvNKN1sXetpKi3HGGupIdg1YE8IGVgVJGKg04+bgI12lCCb+JB727tdTAKBggqhkjOPQQDAgNIADBFAiA2OALR4gd0bRd7YwgiZwdYMwAfAPb9s1A/Iw87jdKXxAIhANwid1QI9HEXOyRcQ4yg69Hi8mzMhBYi0n3qLoVK7o2y";
+
+        [Fact]
+        public void AllowingSelfSignedCertificatesAcceptsThemForTheirNameOnly()
+        {
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)
+                .Replace("\"allowSelfSignedCertificates\" value=\"false\"", "\"allowSelfSignedCertificates\" value=\"true\""));
+            var domain = AppDomain.CreateDomain("self-signed", null,
+                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+
+            domain.DoCallBack(CheckCertificates);
+
+            Assert.Equal(new[] { true, false, false }, (bool[])domain.GetData("accepted"));
+            AppDomain.Unload(domain);
+            File.Delete(config);
+        }
+
+        private static void CheckCertificates()
+        {
+            new FE2OPCService();
+            var check = ServicePointManager.ServerCertificateValidationCallback;
+            var selfSigned = new X509Certificate2(Convert.FromBase64String(SelfSigned));
+            AppDomain.CurrentDomain.SetData("accepted", new[] {
+                check(null, selfSigned, null, SslPolicyErrors.RemoteCertificateChainErrors),
+                check(null, selfSigned, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch),
+                check(null, new X509Certificate2(Convert.FromBase64String(SignedByCa)), null, SslPolicyErrors.RemoteCertificateChainErrors) });
         }
 
         [Fact]
