@@ -7,7 +7,7 @@ namespace de_telratra_fe2_opc
 {
     public class Transaction : DaTransaction
     {
-        private EventLog eventLog = new EventLog();
+        private static EventLog eventLog = new EventLog();
 
         public Transaction(EnumTransactionType aTransactionType, DaRequest[] requestList, uint aSessionKey) : base(aTransactionType, requestList, aSessionKey)
         {
@@ -15,8 +15,8 @@ namespace de_telratra_fe2_opc
             {
                 EventLog.CreateEventSource("FE2 OPC", "Application");
             }
-            this.eventLog.Source = "FE2 OPC";  // MySourceName has to match the Source in the registry
-            this.eventLog.Log = "Application";   // EventViewerGroupName has to match the Log+ Source (reg of the EventViewer)
+            eventLog.Source = "FE2 OPC";  // MySourceName has to match the Source in the registry
+            eventLog.Log = "Application";   // EventViewerGroupName has to match the Log+ Source (reg of the EventViewer)
         }
 
         public override int HandleReadRequests()

@@ -54,7 +54,11 @@ namespace de.telratra.fe2.opc
         {
             if (request.PropertyId == 0)
             {
-                BisElement.State = (FE2State)Enum.Parse(typeof(FE2State), ((ValueData)aNewValue).Data + "");
+                if (!Enum.TryParse(((ValueData)aNewValue).Data + "", out FE2State state))
+                {
+                    return (int)EnumResultCode.E_FAIL;
+                }
+                BisElement.State = state;
                 return 0;
             } else { 
                 return -1073479663;

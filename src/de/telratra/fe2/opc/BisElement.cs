@@ -17,7 +17,7 @@ namespace de.telratra.fe2.opc
             ItemId = Name;
 
             AccessRights = Softing.OPCToolbox.EnumAccessRights.READWRITEABLE;
-            Datatype = typeof(Int32);
+            Datatype = typeof(String);
 
             IoMode = Softing.OPCToolbox.Server.EnumIoMode.POLL;
             HasChildren = true;
@@ -69,7 +69,11 @@ namespace de.telratra.fe2.opc
         {
             if(request.PropertyId == 6006)
             {
-                BisElement.State = (FE2State)Enum.Parse(typeof(FE2State), ((ValueData)aNewValue).Data + "");
+                if (!Enum.TryParse(((ValueData)aNewValue).Data + "", out FE2State state))
+                {
+                    return (int)EnumResultCode.E_FAIL;
+                }
+                BisElement.State = state;
                 return 0;
             } else if(request.PropertyId == 6009)
             {

@@ -188,12 +188,10 @@ namespace de.telratra.fe2.opc
         {
             WebRequest request = WebRequest.Create(OpcServer.GetFE2Url() + "/rest/external/bis/alarm");
             request.Method = "POST";
-            request.ContentType = "text/xml";
+            request.ContentType = "text/xml; charset=utf-8";
             request.Headers.Add(HttpRequestHeader.Authorization, OpcServer.GetSharedSecret());
 
-            // Encoding.ASCII turns every non-ASCII character into '?', so unlike the alarm path,
-            // umlauts in a reset command do not reach the server unchanged.
-            byte[] byteArray = Encoding.ASCII.GetBytes(Command);
+            byte[] byteArray = Encoding.UTF8.GetBytes(Command);
             request.ContentLength = byteArray.Length;
             using (var dataStream = request.GetRequestStream())
             {

@@ -16,7 +16,7 @@ namespace de.telratra.fe2.opc
             StateGae = FE2State.DISCONNECTED;
             ItemId = Name;
             AccessRights = EnumAccessRights.READWRITEABLE;
-            Datatype = typeof(int);
+            Datatype = typeof(string);
             IoMode = EnumIoMode.POLL;
             HasChildren = true;
 
@@ -46,12 +46,20 @@ namespace de.telratra.fe2.opc
         {
             if (request.PropertyId == 6006)
             {
-                State = (FE2State)Enum.Parse(typeof(FE2State), "" + aNewValue.Data);
+                if (!Enum.TryParse("" + aNewValue.Data, out FE2State state))
+                {
+                    return (int)EnumResultCode.E_FAIL;
+                }
+                State = state;
                 return 0;
             }
             else if (request.PropertyId == 6007)
             {
-                StateGae = (FE2State)Enum.Parse(typeof(FE2State), "" + aNewValue.Data);
+                if (!Enum.TryParse("" + aNewValue.Data, out FE2State state))
+                {
+                    return (int)EnumResultCode.E_FAIL;
+                }
+                StateGae = state;
                 return 0;
             }
             return (int)EnumResultCode.E_OPC_NOTFOUND;

@@ -43,7 +43,11 @@ namespace de.telratra.fe2.opc
         {
             if (request.PropertyId == 0)
             {
-                FE2Element.State = (FE2State)Enum.Parse(typeof(FE2State), "" + aNewValue.Data);
+                if (!Enum.TryParse("" + aNewValue.Data, out FE2State state))
+                {
+                    return (int)EnumResultCode.E_FAIL;
+                }
+                FE2Element.State = state;
                 return 0;
             }
             return (int)EnumResultCode.E_OPC_NOTFOUND;

@@ -322,7 +322,10 @@ namespace de.telratra.fe2.opc
         {
             if (request.PropertyId == 0)
             {
-                UnitState newState = (UnitState)Enum.Parse(typeof(UnitState), "" + aNewValue.Data);
+                if (!Enum.TryParse("" + aNewValue.Data, out UnitState newState))
+                {
+                    return (int)EnumResultCode.E_FAIL;
+                }
                 // the unit's state setter keeps the rules (NOK and feedback are not overwritten) and fires the events
                 Unit.State = newState;
                 return 0;

@@ -50,7 +50,7 @@ namespace de.telratra.fe2.opc
 
         public override int ValueChanged(DaRequest request, ValueQT aNewValue)
         {
-            eventLog.WriteEntry("New Value: " + aNewValue.Data, System.Diagnostics.EventLogEntryType.Error);
+            eventLog.WriteEntry("New Value: " + aNewValue.Data);
             if (request.PropertyId == 0)
             {
                 this.Unit.LastAlarm = "" + aNewValue.Data;
