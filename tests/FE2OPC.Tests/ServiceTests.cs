@@ -117,7 +117,7 @@ namespace FE2OPC.Tests
         }
 
         [Fact]
-        public void Job04_StartWaitsForFe2ThenBuildsFromItsUnitsAndListens()
+        public void StartWaitsForFe2ThenBuildsFromItsUnitsAndListens()
         {
             Assert.True(((System.Timers.Timer)running.Field(running.Service, "checkTimer")).Enabled);
             Assert.Contains("Still waiting for FE2...", running.LoggedWhileStarting);
@@ -131,7 +131,7 @@ namespace FE2OPC.Tests
         }
 
         [Fact]
-        public void Job05_ConnectionWatchFollowsFe2AndGae()
+        public void ConnectionWatchFollowsFe2AndGae()
         {
             running.Invoke("timerElapsed", null, null);
             Assert.Equal(5, Value("fe2.state"));
@@ -151,7 +151,7 @@ namespace FE2OPC.Tests
         }
 
         [Fact]
-        public void Job06_SocketMessagesRunTheirActionsAndAreEchoed()
+        public void SocketMessagesRunTheirActionsAndAreEchoed()
         {
             string reply = Send("fe2.bis/version", "String", "2.7.1");
             Send("fe2.bis.state", "Integer", "5");
@@ -167,7 +167,7 @@ namespace FE2OPC.Tests
         }
 
         [Fact]
-        public void Job06_SocketMessagesThatCannotRunChangeNothing()
+        public void SocketMessagesThatCannotRunChangeNothing()
         {
             int entries = Opc.EventLogMessages().Length;
 
@@ -184,7 +184,7 @@ namespace FE2OPC.Tests
         }
 
         [Fact]
-        public void Job10_CommandsArePostedToFe2AndResetPutsTheUnitBackToWaiting()
+        public void CommandsArePostedToFe2AndResetPutsTheUnitBackToWaiting()
         {
             const string alarm = "<Command Name=\"Trigger alarm\" Adresse=\"fe2.Units.4712.state\"><TEXT>Brand</TEXT></Command>";
             const string reset = "<Command Name=\"Reset\" Adresse=\"fe2.Units.4712.state\" />";
@@ -201,7 +201,7 @@ namespace FE2OPC.Tests
         }
 
         [Fact]
-        public void Job12_StopStopsTheToolkitTheTimerAndTheSocket()
+        public void StopStopsTheToolkitTheTimerAndTheSocket()
         {
             object socket = running.Field(running.Service, "_asynchronousSocket");
 
