@@ -9,8 +9,6 @@ using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
-using DiagnostiX = System.Diagnostics;
-using IOs = System.IO;
 using OPCToolbox = Softing.OPCToolbox;
 using de.telratra.fe2.opc;
 using static de.telratra.fe2.opc.AsyncSocket;
@@ -53,7 +51,7 @@ namespace de_telratra_fe2_opc
         static OpcServer m_opcServer = null;
         volatile bool isStarted = false;
 
-        System.Diagnostics.EventLog eventLog = new DiagnostiX.EventLog();
+        System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog();
         System.Timers.Timer checkTimer = new System.Timers.Timer(60000);
         System.Timers.Timer startupTimer = new System.Timers.Timer(10000);
 
@@ -62,9 +60,9 @@ namespace de_telratra_fe2_opc
             InitializeComponent();
             const string defaultServiceName = "FE2 OPC";
 
-            if (!DiagnostiX.EventLog.SourceExists(defaultServiceName))
+            if (!System.Diagnostics.EventLog.SourceExists(defaultServiceName))
             {
-                DiagnostiX.EventLog.CreateEventSource(defaultServiceName, "Application");
+                System.Diagnostics.EventLog.CreateEventSource(defaultServiceName, "Application");
             }
             eventLog.Source = defaultServiceName;
             eventLog.Log = "Application";
@@ -103,11 +101,11 @@ namespace de_telratra_fe2_opc
 
             // initialize the added toolkit elements
             // - add the used toolkit elements
-            ElementCreator elementCreater = new ElementCreator();
+            ElementCreator elementCreator = new ElementCreator();
 
             // prepare the element in the server's adress space
             service.LogInfo("Preparing....");
-            int result = m_opcServer.Prepare(elementCreater);
+            int result = m_opcServer.Prepare(elementCreator);
             service.LogInfo("Preparing Result: " + result);
 
             // check result
@@ -180,13 +178,13 @@ namespace de_telratra_fe2_opc
 
         public void LogWarning(string toLog)
         {
-            eventLog.WriteEntry(toLog ,DiagnostiX.EventLogEntryType.Warning);
+            eventLog.WriteEntry(toLog ,System.Diagnostics.EventLogEntryType.Warning);
             _log.Warn(toLog);
         }
 
         public void LogError(string toLog)
         {
-            eventLog.WriteEntry(toLog, DiagnostiX.EventLogEntryType.Error);
+            eventLog.WriteEntry(toLog, System.Diagnostics.EventLogEntryType.Error);
             _log.Error(toLog);
         }
 
@@ -271,14 +269,14 @@ namespace de_telratra_fe2_opc
             }
             catch (Exception ex)
             {
-                var fs = new IOs.FileStream(@"C:\ClientService.txt", IOs.FileMode.OpenOrCreate, IOs.FileAccess.Write);
-                var m_streamWriter = new IOs.StreamWriter(fs);
-                m_streamWriter.BaseStream.Seek(0, IOs.SeekOrigin.End);
-                m_streamWriter.WriteLine();
-                m_streamWriter.WriteLine(ex.Message + ex.Source + ex.StackTrace + ex.TargetSite);
+                var fs = new System.IO.FileStream(@"C:\ClientService.txt", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+                var streamWriter = new System.IO.StreamWriter(fs);
+                streamWriter.BaseStream.Seek(0, System.IO.SeekOrigin.End);
+                streamWriter.WriteLine();
+                streamWriter.WriteLine(ex.Message + ex.Source + ex.StackTrace + ex.TargetSite);
 
-                m_streamWriter.Flush();
-                m_streamWriter.Close();
+                streamWriter.Flush();
+                streamWriter.Close();
             }
         }
 
@@ -332,7 +330,7 @@ namespace de_telratra_fe2_opc
         /// Starts the Server Socket IPC Communication
         /// </summary>
         /// <param name="eventLog"></param>
-        private void StartServerSocket(DiagnostiX.EventLog eventLog)
+        private void StartServerSocket(System.Diagnostics.EventLog eventLog)
         {
             if (_asynchronousSocket == null)
             {
