@@ -96,7 +96,7 @@ namespace de_telratra_fe2_opc
             try
             {
                 eventLog.WriteEntry("Initialize OPC server 01-2023...");
-                Softing.OPCToolbox.Server.Application.Instance.VersionOtb = (short)445;
+                Softing.OPCToolbox.Server.Application.Instance.VersionOtb = 445;
                 Softing.OPCToolbox.Server.Application.Instance.AppType =
                     EnumApplicationType.EXECUTABLE;
                 Softing.OPCToolbox.Server.Application.Instance.ClsidDa =
@@ -113,9 +113,9 @@ namespace de_telratra_fe2_opc
                     "de.telratra.fe2.opc.AE";
                 Softing.OPCToolbox.Server.Application.Instance.Description =
                     "Telratra GmbH OPC Server";
-                Softing.OPCToolbox.Server.Application.Instance.MajorVersion = (short)4;
-                Softing.OPCToolbox.Server.Application.Instance.MinorVersion = (short)45;
-                Softing.OPCToolbox.Server.Application.Instance.BuildNumber = (short)0;
+                Softing.OPCToolbox.Server.Application.Instance.MajorVersion = 4;
+                Softing.OPCToolbox.Server.Application.Instance.MinorVersion = 45;
+                Softing.OPCToolbox.Server.Application.Instance.BuildNumber = 0;
                 Softing.OPCToolbox.Server.Application.Instance.VendorInfo =
                     "Telratra GmbH";
                 Softing.OPCToolbox.Server.Application.Instance.MinUpdateRateDa = 1000;
@@ -128,7 +128,7 @@ namespace de_telratra_fe2_opc
                 Softing.OPCToolbox.Server.Application.Instance.SupportDisableConditions =
                     true;
                 Softing.OPCToolbox.Server.Application.Instance.IpPortHTTP =
-                    (UInt16)8070;
+                    8070;
                 Softing.OPCToolbox.Server.Application.Instance.UrlDa = "/OPC/DA";
                 Softing.OPCToolbox.Server.Application.Instance.ShutdownRequest +=
                     new Softing.OPCToolbox.Server.ShutdownHandler(Shutdown);
@@ -142,7 +142,7 @@ namespace de_telratra_fe2_opc
                         (Softing.OPCToolbox.EnumTraceGroup)TRACE_GROUP_ALL,
                         (Softing.OPCToolbox.EnumTraceGroup)TRACE_GROUP_SERVER,
                         (Softing.OPCToolbox.EnumTraceGroup)TRACE_GROUP_SERVER,
-                        "Trace.txt", (uint)1000000, (uint)0);
+                        "Trace.txt", 1000000, 0);
                 }
                 eventLog.WriteEntry("OPC server initialized");
             }
@@ -174,7 +174,6 @@ namespace de_telratra_fe2_opc
             List<de.telratra.fe2.opc.Unit> units = new List<de.telratra.fe2.opc.Unit>();
             try
             {
-                string alarmCode = GetFE2Url();
                 string strResults = string.Empty;
                 // Paths are appended directly, so a configured URL ending in '/' produces a double
                 // slash.
@@ -592,7 +591,7 @@ namespace de_telratra_fe2_opc
             // Starts at depth 0, so the root's children print without indentation.
             PrintChildren(rootElement, ref level);
 
-            Console.WriteLine(String.Format("Press Ctrl-C to exit"));
+            Console.WriteLine("Press Ctrl-C to exit");
         }
 
 
@@ -616,7 +615,7 @@ namespace de_telratra_fe2_opc
                 String level = string.Empty;
                 for (byte i = 0; i < bLevel; i++)
                 {
-                    level += String.Format("  ");
+                    level += "  ";
                 }
 
                 // output information

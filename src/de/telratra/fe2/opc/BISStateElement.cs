@@ -54,7 +54,7 @@ namespace de.telratra.fe2.opc
         {
             if (request.PropertyId == 0)
             {
-                if (!Enum.TryParse(((ValueData)aNewValue).Data + "", out FE2State state))
+                if (!Enum.TryParse(aNewValue.Data + "", out FE2State state))
                 {
                     return (int)EnumResultCode.E_FAIL;
                 }
@@ -80,7 +80,6 @@ namespace de.telratra.fe2.opc
             }
             else if (aRequest.PropertyId == 5001)
             {
-                DaProperty property = (DaProperty)this.m_properties[aRequest.PropertyId];
                 aRequest.Value = new ValueQT(5003, EnumQuality.GOOD, DateTime.Now);
                 aRequest.Result = Softing.OPCToolbox.EnumResultCode.S_OK;
             }

@@ -69,7 +69,7 @@ namespace de.telratra.fe2.opc
         {
             if(request.PropertyId == 6006)
             {
-                if (!Enum.TryParse(((ValueData)aNewValue).Data + "", out FE2State state))
+                if (!Enum.TryParse(aNewValue.Data + "", out FE2State state))
                 {
                     return (int)EnumResultCode.E_FAIL;
                 }
@@ -77,7 +77,7 @@ namespace de.telratra.fe2.opc
                 return 0;
             } else if(request.PropertyId == 6009)
             {
-                this.Version = ((ValueData)aNewValue).Data + "";
+                this.Version = aNewValue.Data + "";
                 return 0;
             } else
             {
@@ -106,7 +106,6 @@ namespace de.telratra.fe2.opc
             }
             else if (aRequest.PropertyId == 5001)
             {
-                DaProperty property = (DaProperty)this.m_properties[aRequest.PropertyId];
                 aRequest.Value = new ValueQT(5003, EnumQuality.GOOD, DateTime.Now);
                 aRequest.Result = Softing.OPCToolbox.EnumResultCode.S_OK;
             }

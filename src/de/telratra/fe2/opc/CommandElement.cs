@@ -221,7 +221,7 @@ namespace de.telratra.fe2.opc
         {
             eventLog.WriteEntry("Writing command element: " + request.PropertyId);
             // Assumes the client writes a string value; any other type makes the cast throw.
-            Command = (string)((ValueData)aNewValue).Data;
+            Command = (string)aNewValue.Data;
             eventLog.WriteEntry(Command);
             XmlDocument doc = new XmlDocument();
             // With no resolver, LoadXml does not fetch external DTDs or entities referenced in the
@@ -288,25 +288,21 @@ namespace de.telratra.fe2.opc
             }
             else if (aRequest.PropertyId == 5001)
             {
-                DaProperty prop = m_properties[aRequest.PropertyId] as DaProperty;
                 aRequest.Value = new ValueQT(CommandFE2, EnumQuality.GOOD, System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }
             else if (aRequest.PropertyId == 5002)
             {
-                DaProperty prop = m_properties[aRequest.PropertyId] as DaProperty;
                 aRequest.Value = new ValueQT(CommandError, EnumQuality.GOOD, System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }
             else if (aRequest.PropertyId == 5003)
             {
-                DaProperty prop = m_properties[aRequest.PropertyId] as DaProperty;
                 aRequest.Value = new ValueQT(CommandEmpty, EnumQuality.GOOD, System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }
             else if (aRequest.PropertyId == 5004)
             {
-                DaProperty prop = m_properties[aRequest.PropertyId] as DaProperty;
                 aRequest.Value = new ValueQT(CommandReset, EnumQuality.GOOD, System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }

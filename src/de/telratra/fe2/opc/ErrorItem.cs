@@ -56,7 +56,6 @@ namespace de.telratra.fe2.opc
             }
             else if (aRequest.PropertyId == 5001)
             {
-                DaProperty myAnalogPropertyDatatype = (DaProperty)m_properties[aRequest.PropertyId];
                 aRequest.Value = new ValueQT(5002,
                     EnumQuality.GOOD,
                     System.DateTime.Now);
@@ -73,7 +72,7 @@ namespace de.telratra.fe2.opc
         /// <param name="val">receives the element value</param>
         public override void GetElementValue(ref ValueQT val)
         {
-            val = new ValueQT(Convert.ToString("Error"),
+            val = new ValueQT("Error",
                 EnumQuality.GOOD,
                 System.DateTime.Now);
         }

@@ -96,7 +96,6 @@ namespace de.telratra.fe2.opc
             }
             else if (aRequest.PropertyId == 5001)
             {
-                DaProperty myAnalogPropertyDatatype = (DaProperty)m_properties[aRequest.PropertyId];
                 aRequest.Value = new ValueQT(5003,
                     EnumQuality.GOOD,
                     System.DateTime.Now);
@@ -113,7 +112,7 @@ namespace de.telratra.fe2.opc
         /// <param name="val">receives the element value</param>
         public override void GetElementValue(ref ValueQT val)
         {
-            val = new ValueQT(Convert.ToString("FE2"),
+            val = new ValueQT("FE2",
                 EnumQuality.GOOD,
                 System.DateTime.Now);
         }

@@ -250,7 +250,6 @@ namespace de.telratra.fe2.opc
             }
             else if (aRequest.PropertyId == 5001)
             {
-                DaProperty myAnalogPropertyDatatype = (DaProperty)m_properties[aRequest.PropertyId];
                 aRequest.Value = new ValueQT(5003,
                     EnumQuality.GOOD,
                     System.DateTime.Now);
@@ -360,7 +359,6 @@ namespace de.telratra.fe2.opc
             }
             else if (aRequest.PropertyId == 5001)
             {
-                DaProperty myAnalogPropertyDatatype = (DaProperty)m_properties[aRequest.PropertyId];
                 aRequest.Value = new ValueQT(5004,
                     EnumQuality.GOOD,
                     System.DateTime.Now);
