@@ -43,7 +43,7 @@ namespace de.telratra.fe2.opc
         {
             if (request.PropertyId == 0)
             {
-                return 0;
+                return (int)EnumResultCode.S_OK;
             }
             return (int)EnumResultCode.E_OPC_NOTFOUND;
         }

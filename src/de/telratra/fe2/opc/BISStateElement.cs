@@ -59,7 +59,7 @@ namespace de.telratra.fe2.opc
                     return (int)EnumResultCode.E_FAIL;
                 }
                 BisElement.State = state;
-                return 0;
+                return (int)EnumResultCode.S_OK;
             } else { 
                 return -1073479663;
             }

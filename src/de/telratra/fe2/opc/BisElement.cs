@@ -45,7 +45,7 @@ namespace de.telratra.fe2.opc
 
 
             DaProperty stateProperty = new DaProperty();
-            stateProperty.Id = 6006;
+            stateProperty.Id = (int)FEProperty.STATE;
             stateProperty.Name = FEProperty.STATE.ToString().ToLower();
             stateProperty.Description = "State of BIS Input Plugin";
             stateProperty.ItemId = stateProperty.Name;
@@ -55,7 +55,7 @@ namespace de.telratra.fe2.opc
 
 
             DaProperty versionProperty = new DaProperty();
-            versionProperty.Id = 6009;
+            versionProperty.Id = (int)FEProperty.VERSION;
             versionProperty.Name = FEProperty.VERSION.ToString().ToLower();
             versionProperty.Description = "Version of BIS Input Plugin";
             versionProperty.ItemId = versionProperty.Name;
@@ -67,18 +67,18 @@ namespace de.telratra.fe2.opc
 
         public override int ValueChanged(DaRequest request, ValueQT aNewValue)
         {
-            if(request.PropertyId == 6006)
+            if(request.PropertyId == (int)FEProperty.STATE)
             {
                 if (!Enum.TryParse(aNewValue.Data + "", out FE2State state))
                 {
                     return (int)EnumResultCode.E_FAIL;
                 }
                 BisElement.State = state;
-                return 0;
-            } else if(request.PropertyId == 6009)
+                return (int)EnumResultCode.S_OK;
+            } else if(request.PropertyId == (int)FEProperty.VERSION)
             {
                 this.Version = aNewValue.Data + "";
-                return 0;
+                return (int)EnumResultCode.S_OK;
             } else
             {
                 return -1073479663;
@@ -88,7 +88,7 @@ namespace de.telratra.fe2.opc
 
         public override void GetPropertyValue(DaRequest aRequest)
         {
-            if (aRequest.PropertyId == 6006)
+            if (aRequest.PropertyId == (int)FEProperty.STATE)
             {
                 aRequest.Value = new ValueQT((int)BisElement.State, EnumQuality.GOOD, DateTime.Now);
                 aRequest.Result = Softing.OPCToolbox.EnumResultCode.S_OK;
@@ -99,7 +99,7 @@ namespace de.telratra.fe2.opc
                 aRequest.Value = new ValueQT(property.Description, EnumQuality.GOOD, DateTime.Now);
                 aRequest.Result = Softing.OPCToolbox.EnumResultCode.S_OK;
             }
-            else if (aRequest.PropertyId == 6009)
+            else if (aRequest.PropertyId == (int)FEProperty.VERSION)
             {
                 aRequest.Value = new ValueQT(Version, EnumQuality.GOOD, DateTime.Now);
                 aRequest.Result = Softing.OPCToolbox.EnumResultCode.S_OK;

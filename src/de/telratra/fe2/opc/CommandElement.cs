@@ -261,7 +261,7 @@ namespace de.telratra.fe2.opc
             }
             // Parsing or HTTP failures throw before this return, so reaching it means the command
             // was posted.
-            return 0;
+            return (int)EnumResultCode.S_OK;
         }
 
         // read current command

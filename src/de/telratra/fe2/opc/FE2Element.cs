@@ -44,23 +44,23 @@ namespace de.telratra.fe2.opc
 
         public override int ValueChanged(DaRequest request, ValueQT aNewValue)
         {
-            if (request.PropertyId == 6006)
+            if (request.PropertyId == (int)FEProperty.STATE)
             {
                 if (!Enum.TryParse("" + aNewValue.Data, out FE2State state))
                 {
                     return (int)EnumResultCode.E_FAIL;
                 }
                 State = state;
-                return 0;
+                return (int)EnumResultCode.S_OK;
             }
-            else if (request.PropertyId == 6007)
+            else if (request.PropertyId == (int)FEProperty.STATE_GAE)
             {
                 if (!Enum.TryParse("" + aNewValue.Data, out FE2State state))
                 {
                     return (int)EnumResultCode.E_FAIL;
                 }
                 StateGae = state;
-                return 0;
+                return (int)EnumResultCode.S_OK;
             }
             return (int)EnumResultCode.E_OPC_NOTFOUND;
         }
@@ -72,7 +72,7 @@ namespace de.telratra.fe2.opc
         /// <seealso cref="Softing.OPCToolbox.Server.DaRequest"/>
         public override void GetPropertyValue(DaRequest aRequest)
         {
-            if (aRequest.PropertyId == 6006)
+            if (aRequest.PropertyId == (int)FEProperty.STATE)
             {
                 aRequest.Value = new ValueQT((int)State,
                     EnumQuality.GOOD,
@@ -87,7 +87,7 @@ namespace de.telratra.fe2.opc
                     System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             } 
-            else if (aRequest.PropertyId == 6007)
+            else if (aRequest.PropertyId == (int)FEProperty.STATE_GAE)
             {
                 aRequest.Value = new ValueQT((int)StateGae,
                     EnumQuality.GOOD,

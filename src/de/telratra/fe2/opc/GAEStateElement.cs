@@ -48,7 +48,7 @@ namespace de.telratra.fe2.opc
                     return (int)EnumResultCode.E_FAIL;
                 }
                 FE2Element.StateGae = state;
-                return 0;
+                return (int)EnumResultCode.S_OK;
             }
             return (int)EnumResultCode.E_OPC_NOTFOUND;
         }

@@ -158,7 +158,7 @@ namespace de.telratra.fe2.opc
             DaProperty myPropertyCode = new DaProperty
             {
                 Name = FEProperty.ADDRESS.ToString().ToLower(),
-                Id = 6005,
+                Id = (int)FEProperty.ADDRESS,
                 Description = FEProperty.ADDRESS.ToString().ToLower(),
                 ItemId = FEProperty.ADDRESS.ToString().ToLower(),
                 Datatype = typeof(string),
@@ -180,7 +180,7 @@ namespace de.telratra.fe2.opc
             DaProperty state = new DaProperty
             {
                 Name = FEProperty.STATE.ToString().ToLower(),
-                Id = 6006,
+                Id = (int)FEProperty.STATE,
                 Description = FEProperty.STATE.ToString().ToLower(),
                 ItemId = FEProperty.STATE.ToString().ToLower(),
                 Datatype = typeof(int),
@@ -190,7 +190,7 @@ namespace de.telratra.fe2.opc
             DaProperty myPropertyLastAlarm = new DaProperty
             {
                 Name = FEProperty.LASTALARM.ToString().ToLower(),
-                Id = 6008,
+                Id = (int)FEProperty.LASTALARM,
                 Description = FEProperty.LASTALARM.ToString().ToLower(),
                 ItemId = FEProperty.LASTALARM.ToString().ToLower(),
                 Datatype = typeof(long),
@@ -219,7 +219,7 @@ namespace de.telratra.fe2.opc
         /// <seealso cref="Softing.OPCToolbox.Server.DaRequest"/>
         public override void GetPropertyValue(DaRequest aRequest)
         {
-            if (aRequest.PropertyId == 6005)
+            if (aRequest.PropertyId == (int)FEProperty.ADDRESS)
             {
                 aRequest.Value = new ValueQT(Unit.Code,
                     EnumQuality.GOOD,
@@ -234,14 +234,14 @@ namespace de.telratra.fe2.opc
                     System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }
-            else if (aRequest.PropertyId == 6006)
+            else if (aRequest.PropertyId == (int)FEProperty.STATE)
             {
                 aRequest.Value = new ValueQT((int)Unit.State,
                     EnumQuality.GOOD,
                     System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }
-            else if (aRequest.PropertyId == 6008)
+            else if (aRequest.PropertyId == (int)FEProperty.LASTALARM)
             {
                 aRequest.Value = new ValueQT(Unit.LastAlarm,
                     EnumQuality.GOOD,
@@ -327,7 +327,7 @@ namespace de.telratra.fe2.opc
                 }
                 // the unit's state setter keeps the rules (NOK and feedback are not overwritten) and fires the events
                 Unit.State = newState;
-                return 0;
+                return (int)EnumResultCode.S_OK;
             }
             return (int)EnumResultCode.E_OPC_NOTFOUND;
         }
