@@ -1,4 +1,5 @@
 using NLog;
+using de.telratra.fe2.opc;
 using Softing.OPCToolbox;
 using Softing.OPCToolbox.Server;
 using System;
@@ -25,7 +26,7 @@ namespace de_telratra_fe2_opc
         /// Filled by Start and read by BuildAddressSpace, so Start must run first; while this is
         /// null the unit loop throws and BuildAddressSpace returns E_FAIL.
         /// </summary>
-        public static List<de.telratra.fe2.opc.Unit> units;
+        public static List<Unit> units;
 
         public static uint CATEGORY_ID_FE2 = 1;
         public static uint ATTRIBUTE_ID_FE2 = 1;
@@ -168,10 +169,10 @@ namespace de_telratra_fe2_opc
             return Softing.OPCToolbox.Server.Application.Instance.Start();
         }
 
-        public List<de.telratra.fe2.opc.Unit> loadUnits()
+        public List<Unit> loadUnits()
         {
             string url = "";
-            List<de.telratra.fe2.opc.Unit> units = new List<de.telratra.fe2.opc.Unit>();
+            List<Unit> units = new List<Unit>();
             try
             {
                 string strResults = string.Empty;
@@ -208,7 +209,7 @@ namespace de_telratra_fe2_opc
                 // it at its default, and a repeated one keeps the last value.
                 foreach (XmlNode unitNode in document.DocumentElement.ChildNodes)
                 {
-                    de.telratra.fe2.opc.Unit unit = new de.telratra.fe2.opc.Unit();
+                    Unit unit = new Unit();
                     units.Add(unit);
 
                     foreach (XmlNode attributeNode in unitNode.ChildNodes)
@@ -423,18 +424,18 @@ namespace de_telratra_fe2_opc
                 DaAddressSpaceRoot daAddressSpaceRoot =
                     Softing.OPCToolbox.Server.Application.Instance.DaAddressSpaceRoot;
 
-                de.telratra.fe2.opc.FE2Element fe2Element = new de.telratra.fe2.opc.FE2Element();
+                FE2Element fe2Element = new FE2Element();
                 daAddressSpaceRoot.AddChild(fe2Element);
 
-                de.telratra.fe2.opc.FE2StateElement fe2StateElement = new de.telratra.fe2.opc.FE2StateElement();
+                FE2StateElement fe2StateElement = new FE2StateElement();
 
                 fe2Element.AddChild(fe2StateElement);
 
                 //GAE
-                de.telratra.fe2.opc.GAEStateElement gaeStateElement = new de.telratra.fe2.opc.GAEStateElement();
+                GAEStateElement gaeStateElement = new GAEStateElement();
                 fe2Element.AddChild(gaeStateElement);
 
-                de.telratra.fe2.opc.AlarmElement alarmStateElement = new de.telratra.fe2.opc.AlarmElement();
+                AlarmElement alarmStateElement = new AlarmElement();
                 fe2Element.AddChild(alarmStateElement);
 
 
@@ -445,40 +446,40 @@ namespace de_telratra_fe2_opc
 
                 //BIS
 
-                de.telratra.fe2.opc.BisElement bisElement = new de.telratra.fe2.opc.BisElement();
+                BisElement bisElement = new BisElement();
                 fe2Element.AddChild(bisElement);
 
-                de.telratra.fe2.opc.BISStateElement bisStateElement = new de.telratra.fe2.opc.BISStateElement();
+                BISStateElement bisStateElement = new BISStateElement();
                 bisElement.AddChild(bisStateElement);
 
                 OpcIdentifierActions.Add("fe2.bis/version", x => bisElement.Version = (string)x);
                 // (int)x unboxes, so the value must be a boxed int exactly; a boxed short or long
                 // throws InvalidCastException.
-                OpcIdentifierActions.Add("fe2.bis.state", x => de.telratra.fe2.opc.BisElement.State = (de.telratra.fe2.opc.FE2State)(int)x);
+                OpcIdentifierActions.Add("fe2.bis.state", x => BisElement.State = (FE2State)(int)x);
 
                 createCommandItem(creator, daAddressSpaceRoot);
 
                 //UNITS
-                de.telratra.fe2.opc.UnitsItem unitsItem = new de.telratra.fe2.opc.UnitsItem();
+                UnitsItem unitsItem = new UnitsItem();
                 fe2Element.AddChild(unitsItem);
 
                 eventLog.WriteEntry("Creating units...");
-                foreach (de.telratra.fe2.opc.Unit unit in units)
+                foreach (Unit unit in units)
                 {
 
 
-                    de.telratra.fe2.opc.UnitDaElement unitElement = new de.telratra.fe2.opc.UnitDaElement(unit);
+                    UnitDaElement unitElement = new UnitDaElement(unit);
                     unitsItem.AddChild(unitElement);
 
-                    de.telratra.fe2.opc.UnitLastAlarmElement unitLastAlarmElement = new de.telratra.fe2.opc.UnitLastAlarmElement(unit);
+                    UnitLastAlarmElement unitLastAlarmElement = new UnitLastAlarmElement(unit);
                     unitElement.AddChild(unitLastAlarmElement);
 
-                    de.telratra.fe2.opc.UnitStateElement stateItem = new de.telratra.fe2.opc.UnitStateElement(unit);
+                    UnitStateElement stateItem = new UnitStateElement(unit);
                     unitElement.AddChild(stateItem);
 
                     // Each foreach iteration gets a fresh unit variable, so every lambda updates
                     // its own unit. Example: for code 4711, the key is "fe2.Units.4711.state".
-                    OpcIdentifierActions.Add("fe2.Units." + unit.Code + ".state", x => unit.State = (de.telratra.fe2.opc.UnitState)(int)x);
+                    OpcIdentifierActions.Add("fe2.Units." + unit.Code + ".state", x => unit.State = (UnitState)(int)x);
                     OpcIdentifierActions.Add("fe2.Units." + unit.Code + ".lastalarm", x => unit.LastAlarm = (string)x);
 
                 }
@@ -515,7 +516,7 @@ namespace de_telratra_fe2_opc
         /// <param name="root"></param>
         public void createCommandItem(ElementCreator creator, DaAddressSpaceRoot root)
         {
-            de.telratra.fe2.opc.CommandElement commandElement = new de.telratra.fe2.opc.CommandElement();
+            CommandElement commandElement = new CommandElement();
 
             root.AddChild(commandElement);
         }
@@ -527,7 +528,7 @@ namespace de_telratra_fe2_opc
         /// <param name="root"></param>
         public void createErrorItem(ElementCreator creator, DaAddressSpaceRoot root)
         {
-            de.telratra.fe2.opc.ErrorItem errorItem = new de.telratra.fe2.opc.ErrorItem();
+            ErrorItem errorItem = new ErrorItem();
 
             root.AddChild(errorItem);
         }
