@@ -21,9 +21,9 @@ namespace de_telratra_fe2_opc
 
         public override int HandleReadRequests()
         {
-            for (int i = Requests.Count, f = 0; f < i; f++)
+            for (int count = Requests.Count, i = 0; i < count; i++)
             {
-                DaRequest myRequest = Requests[f] as DaRequest;
+                DaRequest myRequest = Requests[i] as DaRequest;
                 if (myRequest != null && myRequest.ProgressRequestState(EnumRequestState.CREATED, EnumRequestState.COMPLETED))
                 {
                     if (myRequest.PropertyId == 0)
@@ -55,9 +55,9 @@ namespace de_telratra_fe2_opc
         {
         
             eventLog.WriteEntry("Handle write request...");
-            for (int i = Requests.Count, f = 0; f < i; f++)
+            for (int count = Requests.Count, i = 0; i < count; i++)
             {
-                DaRequest myRequest = Requests[f] as DaRequest;
+                DaRequest myRequest = Requests[i] as DaRequest;
                 if (myRequest != null)
                 {
                     eventLog.WriteEntry("Request: " + myRequest.PropertyId);

@@ -238,11 +238,11 @@ namespace de.telratra.fe2.opc
                 _log.Debug("Try to decrypt AES...");
                 byte[] saltBytes = Convert.FromBase64String(opcEncryptedData.salt);
                 byte[] fullCipher = Convert.FromBase64String(opcEncryptedData.encryptedMessage);
-                byte[] ivStringBytes = Convert.FromBase64String(opcEncryptedData.iv);
+                byte[] ivBytes = Convert.FromBase64String(opcEncryptedData.iv);
 
                 _log.Debug(String.Format("Salt as Bytes: {0}", BitConverter.ToString(saltBytes)));
                 _log.Debug(String.Format("Payload as Bytes: {0}", BitConverter.ToString(fullCipher)));
-                _log.Debug(String.Format("IV as Bytes: {0}", BitConverter.ToString(ivStringBytes)));
+                _log.Debug(String.Format("IV as Bytes: {0}", BitConverter.ToString(ivBytes)));
 
                 using (AesCryptoServiceProvider aes = new AesCryptoServiceProvider())
                 {
@@ -258,9 +258,9 @@ namespace de.telratra.fe2.opc
                     using (var msDecrypt = new MemoryStream(fullCipher))
                     {
                         _log.Debug("Got MemoryStream!");
-                        using (var decryptor = aes.CreateDecryptor(aes.Key, ivStringBytes))
-                        using (CryptoStream csEncrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
-                        using (StreamReader srDecrypt = new StreamReader(csEncrypt))
+                        using (var decryptor = aes.CreateDecryptor(aes.Key, ivBytes))
+                        using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
+                        using (StreamReader srDecrypt = new StreamReader(csDecrypt))
                         {
                             string plain = srDecrypt.ReadToEnd();
                             _log.Info("Result: " + plain);

@@ -134,11 +134,11 @@ namespace de.telratra.fe2.opc
 
 
             // Parameters appear in the template in this order, not in declaration order.
-            XElement p = new XElement(nsPV + "Parameters", p0, p1, p2, p3, p4, p5, p6, p7, p10, p9, p12, p8, p11);
-            XElement q = new XElement(nsPV + "Command", new XAttribute("Name", "Trigger alarm"), new XAttribute("Description", "Send Alarm to FE2"), p, "");
+            XElement parameters = new XElement(nsPV + "Parameters", p0, p1, p2, p3, p4, p5, p6, p7, p10, p9, p12, p8, p11);
+            XElement alarm = new XElement(nsPV + "Command", new XAttribute("Name", "Trigger alarm"), new XAttribute("Description", "Send Alarm to FE2"), parameters, "");
 
-            XElement r = new XElement(nsPV + "Commands", new XAttribute(XNamespace.Xmlns + "nsPV", nsPV), new XAttribute(XNamespace.Xmlns + "nsMakroNotPV", "file:///S3K/NichtProxyverwalter"), q);
-            CommandFE2 = r.ToString();
+            XElement alarmCommands = new XElement(nsPV + "Commands", new XAttribute(XNamespace.Xmlns + "nsPV", nsPV), new XAttribute(XNamespace.Xmlns + "nsMakroNotPV", "file:///S3K/NichtProxyverwalter"), alarm);
+            CommandFE2 = alarmCommands.ToString();
 
             XElement param = new XElement(nsPV + "Parameters");
             XElement reset = new XElement(nsPV + "Command", new XAttribute("Name", "Reset"), new XAttribute("Description", "Reset the current alarm to normal state"), param, "");
@@ -232,20 +232,20 @@ namespace de.telratra.fe2.opc
             // The root element must carry both Name and Adresse; if either is missing,
             // GetNamedItem returns null and this line throws.
             string name = root.Attributes.GetNamedItem("Name").Value;
-            string adress = root.Attributes.GetNamedItem("Adresse").Value;
-            eventLog.WriteEntry("Name: " + name + ", Address: " + adress);
+            string address = root.Attributes.GetNamedItem("Adresse").Value;
+            eventLog.WriteEntry("Name: " + name + ", Address: " + address);
             // The comparison is exact and case-sensitive; any other name, including "Trigger
             // alarm", is posted as an alarm.
             if (name.Equals("Reset"))
             {
                 // Turns an item path into a unit code, e.g. "fe2.Units.ABC.state" becomes "ABC".
-                adress = adress.Replace("fe2.Units.", "").Replace(".state", "");
-                eventLog.WriteEntry("Reset Alarm for unit: " + adress);
+                address = address.Replace("fe2.Units.", "").Replace(".state", "");
+                eventLog.WriteEntry("Reset Alarm for unit: " + address);
                 // Every unit with a matching code is set to waiting, not just the first, and this
                 // happens before the reset is posted.
                 foreach (Unit u in OpcServer.units)
                 {
-                    if (u.Code.Equals(adress))
+                    if (u.Code.Equals(address))
                     {
                         eventLog.WriteEntry("Change unit...");
                         u.State = UnitState.WAITING;
