@@ -30,7 +30,7 @@ namespace de.telratra.fe2.opc
 
             // API spec
             DaProperty myAPISpec = new DaProperty();
-            myAPISpec.Id = 5001;
+            myAPISpec.Id = (int)FEProperty.CMD;
             myAPISpec.Name = FEProperty.CMD.ToString();
             myAPISpec.Description = myAPISpec.Name;
             myAPISpec.ItemId = myAPISpec.Name;
@@ -73,7 +73,7 @@ namespace de.telratra.fe2.opc
                     System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }
-            else if (aRequest.PropertyId == 5001)
+            else if (aRequest.PropertyId == (int)FEProperty.CMD)
             {
                 aRequest.Value = new ValueQT(5001,
                     EnumQuality.GOOD,

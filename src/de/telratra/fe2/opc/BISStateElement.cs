@@ -40,7 +40,7 @@ namespace de.telratra.fe2.opc
             AddProperty(descriptionProperty);
 
             DaProperty cmdProperty = new DaProperty();
-            cmdProperty.Id = 5001;
+            cmdProperty.Id = (int)FEProperty.CMD;
             cmdProperty.Name = FEProperty.CMD.ToString();
             cmdProperty.Description = cmdProperty.Name;
             cmdProperty.ItemId = cmdProperty.Name;
@@ -78,7 +78,7 @@ namespace de.telratra.fe2.opc
                 aRequest.Value = new ValueQT(property.Description, EnumQuality.GOOD, DateTime.Now);
                 aRequest.Result = Softing.OPCToolbox.EnumResultCode.S_OK;
             }
-            else if (aRequest.PropertyId == 5001)
+            else if (aRequest.PropertyId == (int)FEProperty.CMD)
             {
                 aRequest.Value = new ValueQT(5003, EnumQuality.GOOD, DateTime.Now);
                 aRequest.Result = Softing.OPCToolbox.EnumResultCode.S_OK;

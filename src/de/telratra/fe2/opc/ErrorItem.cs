@@ -30,7 +30,7 @@ namespace de.telratra.fe2.opc
 
             // API spec
             DaProperty myAPISpec = new DaProperty();
-            myAPISpec.Id = 5001;
+            myAPISpec.Id = (int)FEProperty.CMD;
             myAPISpec.Name = "5001";
             myAPISpec.Description = "CMD";
             myAPISpec.ItemId = myAPISpec.Name;
@@ -54,7 +54,7 @@ namespace de.telratra.fe2.opc
                     System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }
-            else if (aRequest.PropertyId == 5001)
+            else if (aRequest.PropertyId == (int)FEProperty.CMD)
             {
                 aRequest.Value = new ValueQT(5002,
                     EnumQuality.GOOD,

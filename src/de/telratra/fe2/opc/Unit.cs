@@ -145,7 +145,7 @@ namespace de.telratra.fe2.opc
             // API spec
             DaProperty myAPISpec = new DaProperty
             {
-                Id = 5001,
+                Id = (int)FEProperty.CMD,
                 Name = "5001",
                 Description = "CMD",
                 ItemId = "5001",
@@ -248,7 +248,7 @@ namespace de.telratra.fe2.opc
                     System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }
-            else if (aRequest.PropertyId == 5001)
+            else if (aRequest.PropertyId == (int)FEProperty.CMD)
             {
                 aRequest.Value = new ValueQT(5003,
                     EnumQuality.GOOD,
@@ -308,7 +308,7 @@ namespace de.telratra.fe2.opc
 
             // API spec
             DaProperty myAPISpec = new DaProperty();
-            myAPISpec.Id = 5001;
+            myAPISpec.Id = (int)FEProperty.CMD;
             myAPISpec.Name = FEProperty.CMD.ToString();
             myAPISpec.Description = myAPISpec.Name;
             myAPISpec.ItemId = myAPISpec.Name;
@@ -357,7 +357,7 @@ namespace de.telratra.fe2.opc
                     System.DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
             }
-            else if (aRequest.PropertyId == 5001)
+            else if (aRequest.PropertyId == (int)FEProperty.CMD)
             {
                 aRequest.Value = new ValueQT(5004,
                     EnumQuality.GOOD,

@@ -26,7 +26,7 @@ namespace de.telratra.fe2.opc
             descriptionProperty.AccessRights = EnumAccessRights.READABLE;
             this.AddProperty(descriptionProperty);
             DaProperty cmdProperty = new DaProperty();
-            cmdProperty.Id = 5001;
+            cmdProperty.Id = (int)FEProperty.CMD;
             cmdProperty.Name = "5001";
             cmdProperty.Description = "CMD";
             cmdProperty.ItemId = cmdProperty.Name;
@@ -48,7 +48,7 @@ namespace de.telratra.fe2.opc
                 DaProperty myProperty = m_properties[aRequest.PropertyId] as DaProperty;
                 aRequest.Value = new ValueQT(myProperty.Description, EnumQuality.GOOD, DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
-            } else if (aRequest.PropertyId == 5001)
+            } else if (aRequest.PropertyId == (int)FEProperty.CMD)
             {
                 aRequest.Value = new ValueQT(5003, EnumQuality.GOOD, DateTime.Now);
                 aRequest.Result = EnumResultCode.S_OK;
