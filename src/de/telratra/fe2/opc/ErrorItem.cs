@@ -1,7 +1,6 @@
 using de_telratra_fe2_opc;
 using Softing.OPCToolbox;
 using Softing.OPCToolbox.Server;
-using System;
 
 namespace de.telratra.fe2.opc
 {
